@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -12,15 +13,18 @@ namespace WE.Agent.ConfigChanger.Tests
     {
         const string LesTargetUrl = "http://127.0.0.1:23612/WE.Education.Integration.Host/";
 
-        static readonly string BuildFolder = AppDomain.CurrentDomain.BaseDirectory;
-
         readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string configPath;
+        readonly string servicesPath;
 
         public ProgramTests()
         {
             Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(BuildFolder, "ConfigChanger.exe"), Path.Combine(folder, "ConfigChanger.exe"));
-            File.Copy(Path.Combine(BuildFolder, "Agent.config"), Path.Combine(folder, "Agent.config"));
+            configPath = Path.Combine(folder, "Agent.config");
+            servicesPath = Path.Combine(folder, "services.txt");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConfigChanger.exe"), Path.Combine(folder, "ConfigChanger.exe"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Agent.config"), configPath);
+            File.WriteAllText(servicesPath, "WE.Agent\tRunning\t\"" + folder + "/WE.Agent.exe\"\n");
         }
 
         public void Dispose()
@@ -48,48 +52,119 @@ namespace WE.Agent.ConfigChanger.Tests
                 for (int i = 0; i < textThenKey.Length; i += 2)
                 {
                     var waited = Stopwatch.StartNew();
-                    while (!received.ToString().Contains(textThenKey[i]) && waited.ElapsedMilliseconds < 20000 && !process.HasExited)
+                    while (!process.HasExited && waited.ElapsedMilliseconds < 20000)
                     {
-                        System.Threading.Thread.Sleep(100);
+                        lock (received)
+                        {
+                            if (received.ToString().Contains(textThenKey[i])) break;
+                        }
+                        Thread.Sleep(100);
                     }
                     process.StandardInput.Write(textThenKey[i + 1]);
                     process.StandardInput.Flush();
                 }
                 Assert.True(process.WaitForExit(30000), "the tool did not exit");
                 process.WaitForExit();
-                output = received.ToString();
+                lock (received) output = received.ToString();
                 return process.ExitCode;
             }
         }
 
-        void WriteService(string name, string commandLine)
+        [Theory]
+        [InlineData("s", "")]
+        [InlineData("f", "<ServiceBusUri>https://wsb.servicebus.example/wsb/</ServiceBusUri>")]
+        public void FirstRunAppendsLesMappingAndRestartsService(string key, string serviceBusUri)
         {
-            File.WriteAllText(Path.Combine(folder, "services.txt"), name + "\tRunning\t" + commandLine + "\n");
-        }
-
-        static string Children(XElement mapping)
-        {
-            return string.Join("|", mapping.Elements().Select(child => child.Name + "=" + child.Value));
-        }
-
-        [Fact]
-        public void SwedishFirstRunAppendsLesMappingAndRestartsService()
-        {
-            WriteService("WE.Agent 'O\\Neil'", "\"" + folder + "/WE.Agent.exe\" -service");
+            File.WriteAllText(servicesPath, "WE.Agent 'O\\Neil'\tRunning\t\"" + folder + "/WE.Agent.exe\" -service\n");
 
             string output;
-            int exitCode = Run("", out output, "Finnish customer", "s", "Press any key to exit.", "x");
+            int exitCode = Run("", out output, "Finnish customer", key, "Press any key to exit.", "x");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Stopping WE.Agent 'O\\Neil'...", output);
             Assert.Contains("WE.Agent 'O\\Neil' is now Running.", output);
-            Assert.Equal("Running", File.ReadAllText(Path.Combine(folder, "services.txt")).Split('\t')[1]);
-            var reverseProxy = XDocument.Load(Path.Combine(folder, "Agent.config")).Root.Element("Welfare").Element("ReverseProxy");
-            var mappings = reverseProxy.Element("UrlMappings").Elements().ToList();
-            Assert.Equal(2, mappings.Count);
-            Assert.Equal("VirtualDirectoryName=/Reports/|TargetUrl=http://localhost:8080/Reports/", Children(mappings[0]));
-            Assert.Equal("VirtualDirectoryName=/LES/|TargetUrl=" + LesTargetUrl + "|ReturnReponseTimeoutS=7200", Children(mappings[1]));
+            Assert.Equal("Running", File.ReadAllText(servicesPath).Split('\t')[1]);
+            var reverseProxy = XDocument.Load(configPath).Root.Element("Welfare").Element("ReverseProxy");
+            var mappings = reverseProxy.Element("UrlMappings").Elements().Select(mapping => mapping.ToString(SaveOptions.DisableFormatting)).ToList();
+            Assert.Equal(new[]
+            {
+                "<Mapping><VirtualDirectoryName>/Reports/</VirtualDirectoryName><TargetUrl>http://localhost:8080/Reports/</TargetUrl></Mapping>",
+                "<Mapping>" + serviceBusUri + "<VirtualDirectoryName>/LES/</VirtualDirectoryName><TargetUrl>" + LesTargetUrl + "</TargetUrl><ReturnReponseTimeoutS>7200</ReturnReponseTimeoutS></Mapping>",
+            }, mappings);
             Assert.Equal("720", reverseProxy.Element("BusResponseTimeoutSeconds").Value);
+        }
+
+        [Fact]
+        public void OtherKeyIsRefusedWithConfigUnchanged()
+        {
+            byte[] config = File.ReadAllBytes(configPath);
+
+            string output;
+            int exitCode = Run("", out output, "Finnish customer", "x", "run again!", "\r");
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Invalid option:  x", output);
+            Assert.Equal(config, File.ReadAllBytes(configPath));
+            Assert.Equal("Stopped", File.ReadAllText(servicesPath).Split('\t')[1]);
+        }
+
+        [Fact]
+        public void RerunCorrectsTargetUrlOnly()
+        {
+            File.WriteAllText(configPath, "<Configuration><Welfare><ReverseProxy><UrlMappings><Mapping><VirtualDirectoryName>/LES/</VirtualDirectoryName>"
+                + "<TargetUrl>http://localhost:1/old/</TargetUrl></Mapping></UrlMappings><BusResponseTimeoutSeconds>60</BusResponseTimeoutSeconds></ReverseProxy></Welfare></Configuration>");
+
+            string output;
+            Run("", out output, "Press any key to exit.", "x");
+
+            Assert.DoesNotContain("SELECT YOUR OPTION", output);
+            var reverseProxy = XDocument.Load(configPath).Root.Element("Welfare").Element("ReverseProxy");
+            Assert.Equal(LesTargetUrl, reverseProxy.Element("UrlMappings").Elements().Single().Element("TargetUrl").Value);
+            Assert.Equal("60", reverseProxy.Element("BusResponseTimeoutSeconds").Value);
+        }
+
+        [Fact]
+        public void ServiceOutsideFolderOrWithShortNameIsNotFound()
+        {
+            File.WriteAllText(servicesPath, "WE.Agent\tRunning\t/opt/elsewhere/WE.Agent.exe\nAgt\tRunning\t" + folder + "/WE.Agent.exe\n");
+            byte[] config = File.ReadAllBytes(configPath);
+
+            string output;
+            int exitCode = Run("", out output, "You are running this tool from:", "x");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Could not find WE.Agent running.", output);
+            Assert.Contains(folder, output);
+            Assert.Equal(config, File.ReadAllBytes(configPath));
+        }
+
+        [Fact]
+        public void UnprivilegedUserIsRefused()
+        {
+            string output;
+            int exitCode = Run("setpriv --reuid=65534 --regid=65534 --clear-groups ", out output, "Press any key to exit.", "x");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Please run as Administrator", output);
+        }
+
+        [Fact]
+        public void ConfigErrorsAreReported()
+        {
+            File.WriteAllText(configPath, "<Configuration><Welfare><ReverseProxy /></Welfare></Configuration>");
+
+            string output;
+            Run("", out output, "Press any key to exit.", "x");
+
+            Assert.Contains("Cannot find /Configuration/Welfare/ReverseProxy/UrlMappings in Agent.config", output);
+            Assert.Equal("Running", File.ReadAllText(servicesPath).Split('\t')[1]);
+
+            File.Delete(configPath);
+            Run("", out output, ":( An error occured", "x");
+
+            Assert.Contains(":( An error occured", output);
+            Assert.Contains("Could not find file", output);
+            Assert.Contains("Agent.config", output);
         }
     }
 }
