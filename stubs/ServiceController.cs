@@ -26,7 +26,7 @@ namespace System.ServiceProcess
 
         public ServiceControllerStatus Status
         {
-            get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ReadService()[1]); }
+            get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), FindService(ReadServices())[1]); }
         }
 
         public static ServiceController[] GetServices()
@@ -58,9 +58,9 @@ namespace System.ServiceProcess
             return File.ReadAllLines(ServicesFile).Select(line => line.Split(new[] { '\t' }, 3)).ToArray();
         }
 
-        string[] ReadService()
+        string[] FindService(string[][] services)
         {
-            string[] fields = ReadServices().FirstOrDefault(service => service[0] == ServiceName);
+            string[] fields = services.FirstOrDefault(service => service[0] == ServiceName);
             if (fields == null)
             {
                 throw new InvalidOperationException(string.Format("Service {0} was not found on computer '.'.", ServiceName));
@@ -70,9 +70,9 @@ namespace System.ServiceProcess
 
         void WriteStatus(ServiceControllerStatus status)
         {
-            string[] fields = ReadService();
-            fields[1] = status.ToString();
-            File.WriteAllLines(ServicesFile, ReadServices().Select(service => string.Join("\t", service[0] == ServiceName ? fields : service)));
+            string[][] services = ReadServices();
+            FindService(services)[1] = status.ToString();
+            File.WriteAllLines(ServicesFile, services.Select(service => string.Join("\t", service)));
         }
     }
 }
