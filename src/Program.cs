@@ -15,6 +15,7 @@ namespace WE.Agent.ConfigChanger
         static void Main(string[] args)
         {
             Console.ForegroundColor = ConsoleColor.White;
+            string AgentServiceName = null;
 
             try
             {
@@ -26,10 +27,11 @@ namespace WE.Agent.ConfigChanger
                     System.Environment.Exit(1);
                 }
 
-                var agentConfigPath = "Agent.config";
+                // Agent.config beside this tool, as an elevated start may set another working folder
+                var agentConfigPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Agent.config");
 
                 // find WE.Agent service that is run from this folder
-                string AgentServiceName = GetAgentServiceName();
+                AgentServiceName = GetAgentServiceName();
 
                 if (string.IsNullOrEmpty(AgentServiceName))
                 {
@@ -53,8 +55,8 @@ namespace WE.Agent.ConfigChanger
                 document.Load(agentConfigPath);
                 if (document.DocumentElement != null)
                 {
-                    // A missing UrlMappings node (or empty root) only prints a message; the tool
-                    // still reports success and restarts the service without any change.
+                    // A missing UrlMappings node is an error: nothing is changed and the service is
+                    // started again.
                     var reverseProxyurlMappingXmlNode = document.DocumentElement.SelectSingleNode("/Configuration/Welfare/ReverseProxy/UrlMappings");
                     if (reverseProxyurlMappingXmlNode != null)
                     {
@@ -67,7 +69,7 @@ namespace WE.Agent.ConfigChanger
                             XmlElement eMapping = document.CreateElement("Mapping");
                             // The empty Mapping is appended before the prompt, but nothing is
                             // saved until document.Save, so exiting on an invalid key leaves
-                            // Agent.config untouched while the service stays stopped.
+                            // Agent.config untouched; the service is started again.
                             XmlNode mappingNode = reverseProxyurlMappingXmlNode.AppendChild(eMapping);
                             XmlElement eVirtualDirectoryName = document.CreateElement("VirtualDirectoryName");
                             XmlElement eTargetUrl = document.CreateElement("TargetUrl");
@@ -82,15 +84,16 @@ namespace WE.Agent.ConfigChanger
                             Console.WriteLine();
                             var key = Console.ReadKey();
                             // Only s or f, in either case, gets past this check; any other key
-                            // exits with code 0 after the service has already been stopped.
+                            // starts the service again and exits with code 1.
                             if (key.KeyChar.ToString() != null && key.KeyChar.ToString().ToUpper() != "F" && key.KeyChar.ToString().ToUpper() != "S")
                             {
                                 Console.WriteLine();
                                 Console.ForegroundColor = ConsoleColor.Red;
                                 Console.WriteLine("Invalid option:  " + key.KeyChar.ToString());
+                                StartService(AgentServiceName);
                                 Console.WriteLine("Press any key to exit and run again!");
                                 Console.ReadLine();
-                                Environment.Exit(0);
+                                Environment.Exit(1);
                             }
 
                             Console.WriteLine();
@@ -166,7 +169,7 @@ namespace WE.Agent.ConfigChanger
                     }
                     else
                     {
-                        Console.WriteLine("Cannot find /Configuration/Welfare/ReverseProxy/UrlMappings in " + agentConfigPath);
+                        throw new XmlException("Cannot find /Configuration/Welfare/ReverseProxy/UrlMappings in " + agentConfigPath);
                     }
                 }
                 else
@@ -202,6 +205,11 @@ namespace WE.Agent.ConfigChanger
                 Console.WriteLine(":( An error occured. Error messages and stack:");
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
+                // the service may have been stopped before the error
+                if (!string.IsNullOrEmpty(AgentServiceName))
+                {
+                    StartService(AgentServiceName);
+                }
             }
             Console.ReadKey();
         }
@@ -221,8 +229,8 @@ namespace WE.Agent.ConfigChanger
 
         /// <summary>
         /// Matches a service to this tool by checking whether its executable path contains the
-        /// tool's folder, ignoring case; the first match wins, so a service in a parent or sibling
-        /// folder with the same prefix can be picked. Returns an empty string when none match.
+        /// tool's folder followed by a separator, ignoring case; the first match wins, so a service
+        /// in a subfolder can be picked. Returns an empty string when none match.
         /// </summary>
         public static string GetAgentServiceName()
         {
@@ -251,7 +259,7 @@ namespace WE.Agent.ConfigChanger
                     string pathName = GetPathOfService(service.ServiceName);
                     string currentpath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                    if (pathName != null && pathName.ToLower().Contains(currentpath.ToLower()))
+                    if (pathName != null && pathName.ToLower().Contains(currentpath.TrimEnd(Path.DirectorySeparatorChar).ToLower() + Path.DirectorySeparatorChar))
                     {
                         AgentServiceName = service.ServiceName;
                         Console.WriteLine();
@@ -346,6 +354,7 @@ namespace WE.Agent.ConfigChanger
                 {
                     Console.WriteLine("   Could not stop {0}.", service.ServiceName);
                     Console.WriteLine(e.Message);
+                    throw;
                 }
             }
             else

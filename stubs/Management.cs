@@ -1,5 +1,5 @@
 // Stands in for WMI, which Mono does not implement on Linux. Win32_Service rows are the lines
-// of services.txt in the current folder, as the stand-in for the service control manager reads
+// of services.txt in the tool's folder, as the stand-in for the service control manager reads
 // them; a row's PathName is the line's command line.
 using System.Linq;
 using System.ServiceProcess;

@@ -1,5 +1,5 @@
 // Stands in for the Windows service control manager, which Mono does not implement on Linux.
-// The services are the lines of services.txt in the current folder, each
+// The services are the lines of services.txt in the tool's folder, each
 // name<TAB>status<TAB>command line, the status a ServiceControllerStatus name.
 using System.IO;
 using System.Linq;
@@ -20,7 +20,7 @@ namespace System.ServiceProcess
 
     public class ServiceController
     {
-        const string ServicesFile = "services.txt";
+        static readonly string ServicesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "services.txt");
 
         public string ServiceName { get; set; }
 

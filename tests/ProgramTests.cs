@@ -36,7 +36,7 @@ namespace WE.Agent.ConfigChanger.Tests
         // before it has appeared, and returns its exit code and output.
         int Run(string runAs, out string output, params string[] textThenKey)
         {
-            var startInfo = new ProcessStartInfo("script", "-qec \"" + runAs + "mono ConfigChanger.exe\" /dev/null")
+            var startInfo = new ProcessStartInfo("script", "-qec \"" + runAs + "mono " + Path.Combine(folder, "ConfigChanger.exe") + "\" /dev/null")
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false,
@@ -102,20 +102,20 @@ namespace WE.Agent.ConfigChanger.Tests
             string output;
             int exitCode = Run("", out output, "Finnish customer", "x", "run again!", "\r");
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Contains("Invalid option:  x", output);
             Assert.Equal(config, File.ReadAllBytes(configPath));
-            Assert.Equal("Stopped", File.ReadAllText(servicesPath).Split('\t')[1]);
+            Assert.Equal("Running", File.ReadAllText(servicesPath).Split('\t')[1]);
         }
 
         [Fact]
-        public void RerunCorrectsTargetUrlOnly()
+        public void RerunFromAnotherFolderCorrectsTargetUrlOnly()
         {
             File.WriteAllText(configPath, "<Configuration><Welfare><ReverseProxy><UrlMappings><Mapping><VirtualDirectoryName>/LES/</VirtualDirectoryName>"
                 + "<TargetUrl>http://localhost:1/old/</TargetUrl></Mapping></UrlMappings><BusResponseTimeoutSeconds>60</BusResponseTimeoutSeconds></ReverseProxy></Welfare></Configuration>");
 
             string output;
-            Run("", out output, "Press any key to exit.", "x");
+            Run("cd / && ", out output, "Press any key to exit.", "x");
 
             Assert.DoesNotContain("SELECT YOUR OPTION", output);
             var reverseProxy = XDocument.Load(configPath).Root.Element("Welfare").Element("ReverseProxy");
@@ -154,9 +154,10 @@ namespace WE.Agent.ConfigChanger.Tests
             File.WriteAllText(configPath, "<Configuration><Welfare><ReverseProxy /></Welfare></Configuration>");
 
             string output;
-            Run("", out output, "Press any key to exit.", "x");
+            Run("", out output, ":( An error occured", "x");
 
-            Assert.Contains("Cannot find /Configuration/Welfare/ReverseProxy/UrlMappings in Agent.config", output);
+            Assert.Contains("Cannot find /Configuration/Welfare/ReverseProxy/UrlMappings in " + configPath, output);
+            Assert.DoesNotContain("Configuration is OK", output);
             Assert.Equal("Running", File.ReadAllText(servicesPath).Split('\t')[1]);
 
             File.Delete(configPath);
@@ -164,7 +165,8 @@ namespace WE.Agent.ConfigChanger.Tests
 
             Assert.Contains(":( An error occured", output);
             Assert.Contains("Could not find file", output);
-            Assert.Contains("Agent.config", output);
+            Assert.Contains(configPath, output);
+            Assert.Equal("Running", File.ReadAllText(servicesPath).Split('\t')[1]);
         }
     }
 }
