@@ -73,7 +73,7 @@ namespace WE.Agent.ConfigChanger
                             XmlNode mappingNode = reverseProxyurlMappingXmlNode.AppendChild(eMapping);
                             XmlElement eVirtualDirectoryName = document.CreateElement("VirtualDirectoryName");
                             XmlElement eTargetUrl = document.CreateElement("TargetUrl");
-                            XmlElement ePrefix = document.CreateElement("ReturnReponseTimeoutS");
+                            XmlElement eReturnReponseTimeoutS = document.CreateElement("ReturnReponseTimeoutS");
 
                             Console.WriteLine();
                             Console.ForegroundColor = ConsoleColor.Yellow;
@@ -116,12 +116,10 @@ namespace WE.Agent.ConfigChanger
 
                             eVirtualDirectoryName.InnerText = "/LES/";
                             eTargetUrl.InnerText = "http://127.0.0.1:23612/WE.Education.Integration.Host/";
-                            // The element is named ReturnReponseTimeoutS and gets 7200 seconds;
-                            // the variable name ePrefix does not match what it holds.
-                            ePrefix.InnerText = "7200";
+                            eReturnReponseTimeoutS.InnerText = "7200";
                             mappingNode.AppendChild(eVirtualDirectoryName);
                             mappingNode.AppendChild(eTargetUrl); 
-                            mappingNode.AppendChild(ePrefix); 
+                            mappingNode.AppendChild(eReturnReponseTimeoutS); 
 
                             // add Welfare/ReverseProxy/BusResponseTimeoutSeconds if missing
                             if (document.DocumentElement != null)
